@@ -152,7 +152,7 @@ namespace Cfg730.Core.Config
             string text = File.ReadAllText(path);
             string next = transform(text);
             // The file is written as UTF-8 without a BOM.
-            File.WriteAllText(path, next, new System.Text.UTF8Encoding(false));
+            File.WriteAllText(path, next, new global::System.Text.UTF8Encoding(false));
             file.Size = new FileInfo(path).Length;
             file.Sha256 = Hash.Sha256File(path);
         }

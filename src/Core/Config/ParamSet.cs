@@ -173,14 +173,14 @@ namespace Cfg730.Core.Config
 
         /// <summary>数值统一用不带千分位的点小数风格，1 显示为 "1"，不再是 "1.000000"。</summary>
         public static string FormatNumber(double value) =>
-            value.ToString("0.############", System.Globalization.CultureInfo.InvariantCulture);
+            value.ToString("0.############", global::System.Globalization.CultureInfo.InvariantCulture);
 
         public static string FormatBool(bool value) => value ? "1" : "0";
 
         // 只转义引号和反斜杠。
         private static string EscapeValue(string value)
         {
-            var sb = new System.Text.StringBuilder(value.Length + 8);
+            var sb = new global::System.Text.StringBuilder(value.Length + 8);
             foreach (var c in value)
             {
                 // Example: a"b\c becomes a\"b\\c. Newlines and all other characters pass through

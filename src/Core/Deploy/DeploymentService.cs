@@ -196,7 +196,7 @@ namespace Cfg730.Core.Deploy
                 error = "目标机缺少 cs2_video.txt，拒绝部署 video";
                 return null;
             }
-            string source = System.Text.Encoding.UTF8.GetString(sourceBytes);
+            string source = global::System.Text.Encoding.UTF8.GetString(sourceBytes);
             var targetRoot = Vdf.Parse(File.ReadAllText(targetVideoPath));
             // If there is no "video.cfg" node, keys are read from the root.
             var targetVideo = targetRoot == null ? null : (targetRoot.GetNode("video.cfg") ?? targetRoot);
@@ -212,27 +212,27 @@ namespace Cfg730.Core.Deploy
                 // it is swapped. For example, with a target value of 456, the text "DeviceID"
                 // "123" becomes "DeviceID"  "456". Every occurrence is replaced, and keys match
                 // case-insensitively.
-                string pattern = "(\"" + System.Text.RegularExpressions.Regex.Escape(pair[0]) + "\"\\s*)\"[^\"]*\"";
+                string pattern = "(\"" + global::System.Text.RegularExpressions.Regex.Escape(pair[0]) + "\"\\s*)\"[^\"]*\"";
                 // A pack without the key fails the whole deployment rather than dropping the
                 // target's hardware identity. A key whose target value is empty is skipped above,
                 // so the pack's value stays.
-                if (!System.Text.RegularExpressions.Regex.IsMatch(source, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                if (!global::System.Text.RegularExpressions.Regex.IsMatch(source, pattern, global::System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 {
                     error = "配置包 video 缺少 " + pair[0] + "，无法保留目标机硬件标识";
                     return null;
                 }
                 // Double quotes in the target value are backslash-escaped so the quoted value
                 // stays closed.
-                source = System.Text.RegularExpressions.Regex.Replace(
+                source = global::System.Text.RegularExpressions.Regex.Replace(
                     source, pattern, "$1\"" + pair[1].Replace("\"", "\\\"") + "\"",
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    global::System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             }
             string res = targetVideo.GetValue("setting.defaultres");
             string resH = targetVideo.GetValue("setting.defaultresheight");
             if (!string.IsNullOrEmpty(res) && !string.IsNullOrEmpty(resH))
                 warnings.Add("目标机 video 分辨率 " + res + "×" + resH + " 将按所选配置包覆盖；若显示器不支持可能被游戏重置。");
             error = null;
-            return System.Text.Encoding.UTF8.GetBytes(source);
+            return global::System.Text.Encoding.UTF8.GetBytes(source);
         }
 
         /// <summary>Restores every file this deployment wrote. Returns null on success, otherwise a description of all problems found.</summary>
@@ -467,7 +467,7 @@ namespace Cfg730.Core.Deploy
                 var steamRoot = Directory.GetParent(target730);
                 // The parent folder counts as the account id only when its name is all digits. For
                 // example, a target ending in \12345\730 gives "12345". Otherwise the id is null.
-                if (steamRoot != null && System.Linq.Enumerable.All(steamRoot.Name, char.IsDigit)) return steamRoot.Name;
+                if (steamRoot != null && global::System.Linq.Enumerable.All(steamRoot.Name, char.IsDigit)) return steamRoot.Name;
             }
             catch { }
             return null;

@@ -27,7 +27,7 @@ namespace Cfg730.Core.Import
                 }
                 catch
                 {
-                    System.Threading.Thread.Sleep(80);
+                    global::System.Threading.Thread.Sleep(80);
                 }
             }
         }

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using Cfg730.Core.Config;
 using Cfg730.Core.Infra;
-using Cfg730.Core.Schema;
 
 namespace Cfg730.Core.Import
 {

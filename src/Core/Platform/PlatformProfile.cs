@@ -63,9 +63,9 @@ namespace Cfg730.Core.Platform
             // The option must start the string or follow whitespace, and must be followed by
             // whitespace, '=' or the end. With "-freq", both "-freq 144" and "-freq=144" match,
             // but "-freqx" does not. Case is ignored, and Escape keeps the option literal.
-            string pattern = "(^|\\s)" + System.Text.RegularExpressions.Regex.Escape(option) + "(\\s|=|$)";
-            return System.Text.RegularExpressions.Regex.IsMatch(options, pattern,
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            string pattern = "(^|\\s)" + global::System.Text.RegularExpressions.Regex.Escape(option) + "(\\s|=|$)";
+            return global::System.Text.RegularExpressions.Regex.IsMatch(options, pattern,
+                global::System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
     }
 

@@ -119,22 +119,4 @@ namespace Cfg730.Core.Pro
         }
     }
 
-    /// <summary>
-    /// 一名选手的设置对应的改动集合：要写入的控制台变量与视频设置，
-    /// 以及只作说明的条目和提醒。
-    /// </summary>
-    public sealed class ProChangeSet
-    {
-        /// <summary>控制台变量。</summary>
-        public Dictionary<string, string> Convars { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>视频设置。</summary>
-        public Dictionary<string, string> Video { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>说明类条目：只描述，不写入。</summary>
-        public List<string> Notes { get; set; } = new List<string>();
-
-        /// <summary>提醒条目。</summary>
-        public List<string> Warnings { get; set; } = new List<string>();
-    }
 }
