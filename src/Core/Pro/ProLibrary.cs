@@ -118,5 +118,4 @@ namespace Cfg730.Core.Pro
             return !string.IsNullOrWhiteSpace(text) && text.ToLowerInvariant().Contains(q);
         }
     }
-
 }
