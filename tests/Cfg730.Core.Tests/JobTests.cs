@@ -135,6 +135,14 @@ namespace Cfg730.Core.Tests
             Assert.Equal("1002", written.Video.VendorId);
             Assert.Equal("29599", written.Video.DeviceId);
 
+            // An older manifest whose video role differs in case still keeps the target's ids.
+            pack.FormatVersion = 1;
+            pack.Files.Single(f => f.Role == "video").Role = "Video";
+            string second = TestSteam.Make730(Path.Combine(_t.Dir, "cafe2", "userdata", "7", "730"), "1", "10DE", "2684");
+            DeployResult mixedCase = new DeploymentService(store, _t.CheckpointRoot).Deploy(pack, second);
+            Assert.True(mixedCase.Success, mixedCase.Error);
+            Assert.Equal("10DE", Cs2ConfigParser.Parse730(second).Video.VendorId);
+
             string empty = Path.Combine(_t.Dir, "blank", "730");
             Directory.CreateDirectory(empty);
             DeployResult refused = new DeploymentService(store, _t.CheckpointRoot).Deploy(pack, empty);

@@ -256,7 +256,9 @@ namespace Cfg730.Core.Config
             // The default is cleared before deletion so that it never names a removed pack.
             if (string.Equals(GetDefaultPackId(), id, StringComparison.OrdinalIgnoreCase)) SetDefault(null);
             string dir = Path.Combine(Root, id);
-            TryDelete(dir);
+            // A failed delete throws, so the caller never reports a pack as removed while its
+            // folder remains.
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
         private PackManifest ReadManifest(string dir)

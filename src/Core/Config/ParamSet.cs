@@ -120,7 +120,7 @@ namespace Cfg730.Core.Config
 
         /// <summary>
         /// 把 key 的值改成 value。改到指定块（sectionKey）的子层里；找不到该 key 时，
-        /// 插到块内右花括号所在行之前，缩进固定用两个 Tab。
+        /// 单独成行插到块内右花括号之前，缩进固定用两个 Tab。
         /// 不重排、不改动其他任何内容。
         /// </summary>
         public static string SetValue(string text, string sectionKey, string key, string value)
@@ -158,17 +158,19 @@ namespace Cfg730.Core.Config
             int insertPos = block == null ? LastClosingBrace(text) : block.ContentEnd;
             if (insertPos < 0) insertPos = text.Length;
 
-            // Back up to the start of the brace's line so the new entry goes on its own line above
-            // it.
+            // Back up over the whitespace before the brace so the new entry goes on its own line
+            // above it. A brace that shares its line with other text, e.g. a one-line block, gets a
+            // line break before the entry so the entry stays inside the block.
             int lineStart = insertPos;
-            while (lineStart > 0 && text[lineStart - 1] != '\n') lineStart--;
+            while (lineStart > 0 && text[lineStart - 1] != '\n' && char.IsWhiteSpace(text[lineStart - 1])) lineStart--;
+            string lead = lineStart > 0 && text[lineStart - 1] != '\n' ? "\r\n" : "";
 
             string indent = "\t\t";
             // Only the value is escaped; the key is written as given. Example: key sensitivity
             // with value 2 gives two tabs, "sensitivity", two tabs, "2", then CRLF.
             string newLine = indent + "\"" + key + "\"\t\t\"" + escapedValue + "\"\r\n";
 
-            return text.Substring(0, lineStart) + newLine + text.Substring(lineStart);
+            return text.Substring(0, lineStart) + lead + newLine + text.Substring(lineStart);
         }
 
         /// <summary>数值统一用不带千分位的点小数风格，1 显示为 "1"，不再是 "1.000000"。</summary>

@@ -336,7 +336,7 @@ namespace Cfg730.Core.Deploy
                 byte[] bytes = File.ReadAllBytes(_packs.GetFilePath(pack, file));
                 // The pack hash is checked on the raw pack bytes, before any merge.
                 if (!string.Equals(Hash.Sha256Bytes(bytes), file.Sha256, StringComparison.OrdinalIgnoreCase)) { error = "配置包文件哈希不一致：" + file.RelPath; return null; }
-                if (file.Role == "video")
+                if (string.Equals(file.Role, "video", StringComparison.OrdinalIgnoreCase))
                 {
                     byte[] merged = MergeVideoHardwareIds(bytes, targetPath, warnings, out error);
                     if (merged == null) return null;
@@ -347,7 +347,7 @@ namespace Cfg730.Core.Deploy
                 plan.Add(new PlanItem { Role = file.Role, RelPath = relative, TargetPath = targetPath, Bytes = bytes, ExpectedSha256 = Hash.Sha256Bytes(bytes) });
             }
             // Both convars and keys must be in the pack. The other roles are optional.
-            if (!plan.Exists(p => p.Role == "user_convars") || !plan.Exists(p => p.Role == "user_keys"))
+            if (!plan.Exists(p => string.Equals(p.Role, "user_convars", StringComparison.OrdinalIgnoreCase)) || !plan.Exists(p => string.Equals(p.Role, "user_keys", StringComparison.OrdinalIgnoreCase)))
             { error = "配置包缺少核心 convars/keys"; return null; }
             error = null;
             return plan;
@@ -375,7 +375,7 @@ namespace Cfg730.Core.Deploy
             string target = PathGuard.NormalizeRoot(target730);
             // Every written file is checked against AfterSha256 before anything is restored, so a
             // single changed file makes the whole restore refuse with nothing touched. Files that
-            // were never written are not checked.
+            // were never written are neither checked nor restored.
             foreach (var file in record.Files)
             {
                 string path = PathGuard.ResolveUnderRoot(target, file.RelPath);
@@ -394,7 +394,7 @@ namespace Cfg730.Core.Deploy
                 foreach (var file in new List<DeployFileRecord>(record.Files).OrderByDescending(f => f.RelPath.Length))
                 {
                     string path = PathGuard.ResolveUnderRoot(target, file.RelPath);
-                    if (file.BeforeExists)
+                    if (file.Written && file.BeforeExists)
                     {
                         string backup = Path.Combine(checkpointDir, "files", file.RelPath.Replace('/', Path.DirectorySeparatorChar));
                         if (!File.Exists(backup)) throw new IOException("缺少还原文件：" + file.RelPath);

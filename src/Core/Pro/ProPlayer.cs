@@ -215,9 +215,9 @@ namespace Cfg730.Core.Pro
                 case "setting.defaultresheight": return Number(ResolutionHeight);
                 case "setting.fullscreen":
                     if (string.IsNullOrWhiteSpace(DisplayMode)) return null;
-                    // Any non-blank mode without "Fullscreen" yields "0" here. BuildChanges writes
-                    // "0" only when "Windowed" is present.
-                    return DisplayMode.IndexOf("Fullscreen", StringComparison.OrdinalIgnoreCase) >= 0 ? "1" : "0";
+                    // A mode with "Fullscreen" and without "Windowed" yields "1"; any other non-blank
+                    // mode yields "0" here. BuildChanges writes "0" only when "Windowed" is present.
+                    return DisplayMode.IndexOf("Fullscreen", StringComparison.OrdinalIgnoreCase) >= 0 && DisplayMode.IndexOf("Windowed", StringComparison.OrdinalIgnoreCase) < 0 ? "1" : "0";
                 case "setting.mat_vsync": return BoolText(Vsync);
                 case "setting.r_low_latency": return BoolText(Reflex);
                 case "setting.aspectratiomode":
@@ -326,7 +326,9 @@ namespace Cfg730.Core.Pro
                 }
                 if (!string.IsNullOrWhiteSpace(DisplayMode))
                 {
-                    if (DisplayMode.IndexOf("Fullscreen", StringComparison.OrdinalIgnoreCase) >= 0) set.Video["setting.fullscreen"] = "1";
+                    // A windowed-fullscreen (borderless) mode holds both words and is written as
+                    // windowed, not as exclusive fullscreen.
+                    if (DisplayMode.IndexOf("Fullscreen", StringComparison.OrdinalIgnoreCase) >= 0 && DisplayMode.IndexOf("Windowed", StringComparison.OrdinalIgnoreCase) < 0) set.Video["setting.fullscreen"] = "1";
                     else if (DisplayMode.IndexOf("Windowed", StringComparison.OrdinalIgnoreCase) >= 0) set.Video["setting.fullscreen"] = "0";
                 }
                 if (Vsync.HasValue) set.Video["setting.mat_vsync"] = Vsync.Value ? "1" : "0";
