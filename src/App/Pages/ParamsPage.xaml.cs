@@ -65,6 +65,8 @@ namespace Cfg730.App.Pages
                 }
                 else
                 {
+                    // The previous source is dropped, so nothing stale is parsed below.
+                    _sourcePath = null;
                     sourceName = "没有可分析的 730";
                     sourceMeta = "先回首页导入我的 730，或启动一次 CS2 生成本机 730。";
                 }
@@ -204,10 +206,11 @@ namespace Cfg730.App.Pages
         {
             var players = AppServices.Pros == null ? new List<ProPlayer>() : AppServices.Pros.Players;
 
-            // With no players the checkbox is disabled and unchecked. Its Unchecked event is
-            // ignored while _loading is set.
+            // With no players the checkbox is disabled and unchecked, and the previous player is
+            // dropped. Its Unchecked event is ignored while _loading is set.
             if (players.Count == 0)
             {
+                _pro = null;
                 ProSummary.Text = "没有职业选手数据；把 pros.json 放到 %AppData%\\CFG730 后点「重新读取」。";
                 ProOnlyCheck.IsEnabled = false;
                 ProOnlyCheck.IsChecked = false;

@@ -91,6 +91,7 @@ namespace Cfg730.App.Pages
         private void ShowEmpty(string text)
         {
             DetailName.Text = text;
+            StaleChip.Visibility = Visibility.Collapsed;
             DetailTeam.Text = "";
             RoleText.Text = "";
             DetailMeta.Text = "";

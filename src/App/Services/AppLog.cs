@@ -98,7 +98,9 @@ namespace Cfg730.App.Services
             {
                 Directory.CreateDirectory(Root);
                 string file = CurrentFile;
-                RotateIfNeeded(file);
+                // Rotation runs under the same lock as the append, so two threads never rotate
+                // the same file twice and delete the fresh ".1" backup.
+                lock (Gate) RotateIfNeeded(file);
                 string line = new StringBuilder().Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" [").Append(level).Append("] [T").Append(System.Threading.Thread.CurrentThread.ManagedThreadId).Append("] ").Append(message ?? "").ToString();
                 lock (Gate)
                 {
