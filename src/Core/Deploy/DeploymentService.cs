@@ -464,10 +464,10 @@ namespace Cfg730.Core.Deploy
         {
             try
             {
-                var steamRoot = Directory.GetParent(target730);
+                var accountDir = Directory.GetParent(target730);
                 // The parent folder counts as the account id only when its name is all digits. For
                 // example, a target ending in \12345\730 gives "12345". Otherwise the id is null.
-                if (steamRoot != null && global::System.Linq.Enumerable.All(steamRoot.Name, char.IsDigit)) return steamRoot.Name;
+                if (accountDir != null && accountDir.Name.All(char.IsDigit)) return accountDir.Name;
             }
             catch { }
             return null;

@@ -102,10 +102,10 @@ namespace Cfg730.Core.Env
                 }
             }
             catch { }
-            var pf86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
-            var pfProg = Environment.GetEnvironmentVariable("ProgramFiles");
-            if (pf86 != null) candidates.Add(Path.Combine(pf86, "Steam"));
-            if (pfProg != null) candidates.Add(Path.Combine(pfProg, "Steam"));
+            var programFilesX86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+            var programFiles = Environment.GetEnvironmentVariable("ProgramFiles");
+            if (programFilesX86 != null) candidates.Add(Path.Combine(programFilesX86, "Steam"));
+            if (programFiles != null) candidates.Add(Path.Combine(programFiles, "Steam"));
             foreach (var c in candidates)
             {
                 try

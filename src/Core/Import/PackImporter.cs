@@ -219,10 +219,10 @@ namespace Cfg730.Core.Import
                 var root = Vdf.Parse(File.ReadAllText(login));
                 var users = root?.GetNode("users") ?? root?.GetNode("Users");
                 if (users == null) return null;
-                var now = Path.GetFileName(accountDir);
+                var accountId = Path.GetFileName(accountDir);
                 // Prefers the entry keyed by the account folder name, else takes the first user in
                 // the file.
-                var u = users.GetNode(now) ?? users.Children.FirstOrDefault();
+                var u = users.GetNode(accountId) ?? users.Children.FirstOrDefault();
                 if (u == null) return null;
                 var name = u.GetValue("PersonaName");
                 return string.IsNullOrWhiteSpace(name) ? null : name;
