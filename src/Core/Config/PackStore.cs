@@ -67,8 +67,7 @@ namespace Cfg730.Core.Config
                     { var parts = entry.Split(new[] { '|' }, 2); role = parts[0]; rel = parts[1]; }
                     string src = Path.Combine(root730, rel.Replace('/', Path.DirectorySeparatorChar));
                     if (!File.Exists(src)) continue;
-                    string relInPack = rel;
-                    string dst = Path.Combine(filesDir, relInPack.Replace('/', Path.DirectorySeparatorChar));
+                    string dst = Path.Combine(filesDir, rel.Replace('/', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(dst));
                     // The overwrite flag is false. The temp folder is new for each call, so an
                     // existing target means something went wrong and the copy should throw.
@@ -78,7 +77,7 @@ namespace Cfg730.Core.Config
                     // the whole pack.
                     if (!string.Equals(h, Hash.Sha256File(src), StringComparison.OrdinalIgnoreCase))
                         throw new IOException("复制校验失败：" + rel);
-                    files.Add(new PackFile { Role = role, RelPath = relInPack, Size = new FileInfo(dst).Length, Sha256 = h });
+                    files.Add(new PackFile { Role = role, RelPath = rel, Size = new FileInfo(dst).Length, Sha256 = h });
                 }
                 if (files.Count == 0) throw new IOException("没有可打包的 730 文件");
 

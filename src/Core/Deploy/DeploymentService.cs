@@ -391,7 +391,7 @@ namespace Cfg730.Core.Deploy
             try
             {
                 // Restore the longest paths first.
-                foreach (var file in new List<DeployFileRecord>(record.Files).OrderByDescending(f => f.RelPath.Length))
+                foreach (var file in record.Files.OrderByDescending(f => f.RelPath.Length))
                 {
                     string path = PathGuard.ResolveUnderRoot(target, file.RelPath);
                     if (file.Written && file.BeforeExists)
