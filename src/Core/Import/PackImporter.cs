@@ -16,7 +16,7 @@ namespace Cfg730.Core.Import
         public List<ImportCandidate> Candidates { get; set; } = new List<ImportCandidate>();
     }
 
-    /// <summary>导入归一化纯逻辑：外部可以是 730 文件夹 / Steam 根目录 / userdata 多账号 / .zip，全部归一化为候选 730 目录（M1 §2 导入向导）。</summary>
+    /// <summary>导入归一化纯逻辑：外部可以是 730 文件夹 / Steam 根目录 / userdata 多账号 / .zip，全部归一化为候选 730 目录。</summary>
     public static class PackImporter
     {
         /// <summary>
