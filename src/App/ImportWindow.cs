@@ -110,7 +110,7 @@ namespace Cfg730.App
             int skippedActive = 0;
             foreach (var candidate in result.Candidates)
             {
-                // The target 730 of this machine is not a mother; never offer it for import.
+                // The target 730 of this machine is not a master copy; never offer it for import.
                 if (IsSamePath(candidate.Path730, activePath))
                 {
                     skippedActive++;

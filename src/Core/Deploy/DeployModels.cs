@@ -8,8 +8,8 @@ namespace Cfg730.Core.Deploy
     /// </summary>
     public sealed class DeployFileRecord
     {
-        public string Role { get; set; }       // convars / keys / mouse / remote
-        public string RelPath { get; set; }    // remote\cs2_xxx.vcfg 或 cs2_xxx.vcfg
+        public string Role { get; set; }       // user_convars / user_keys / video / remote_convars / remote_keys
+        public string RelPath { get; set; }    // local/cfg/cs2_xxx 或 remote/cs2_xxx.vcfg
         public bool BeforeExists { get; set; }
         public string BeforeSha256 { get; set; }
         public string AfterSha256 { get; set; }
