@@ -151,14 +151,14 @@ namespace Cfg730.App
                 IntPtr hwnd = new WindowInteropHelper(this).Handle;
                 if (hwnd == IntPtr.Zero) return;
 
-                int truth = 1;
+                int darkMode = 1;
                 // The HRESULT is ignored. Where the attribute is not supported, the call simply
                 // has no effect. The size is 4 because the value is a 32-bit int.
-                DwmSetWindowAttribute(hwnd, 20, ref truth, 4); // DWMWA_USE_IMMERSIVE_DARK_MODE
+                DwmSetWindowAttribute(hwnd, 20, ref darkMode, 4); // DWMWA_USE_IMMERSIVE_DARK_MODE
 
                 // Win11：窗口圆角
-                int attrValue = 2;
-                DwmSetWindowAttribute(hwnd, 33, ref attrValue, 4); // DWMWA_WINDOW_CORNER_PREFERENCE = DWMWCP_ROUND
+                int cornerPreference = 2;
+                DwmSetWindowAttribute(hwnd, 33, ref cornerPreference, 4); // DWMWA_WINDOW_CORNER_PREFERENCE = DWMWCP_ROUND
             }
             catch
             {

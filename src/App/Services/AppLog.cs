@@ -55,7 +55,7 @@ namespace Cfg730.App.Services
                 var ex = e.ExceptionObject as Exception;
                 Error("AppDomain 未处理异常", ex);
             };
-            TaskScheduler_Unobserved();
+            WatchUnobservedTasks();
             if (System.Windows.Application.Current != null)
             {
                 System.Windows.Application.Current.DispatcherUnhandledException += (s, e) =>
@@ -73,7 +73,7 @@ namespace Cfg730.App.Services
             }
         }
 
-        private static void TaskScheduler_Unobserved()
+        private static void WatchUnobservedTasks()
         {
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (s, e) =>
             {
@@ -211,7 +211,7 @@ namespace Cfg730.App.Services
                 var s = SettingsStore.Load();
                 // This is an allow-list: any setting not copied here keeps its AppSettings default
                 // in the exported JSON.
-                var red = new AppSettings
+                var redacted = new AppSettings
                 {
                     SteamRootOverride = s.SteamRootOverride,
                     PreferredAccountId = s.PreferredAccountId,
@@ -220,7 +220,7 @@ namespace Cfg730.App.Services
                     OptimizationValues = s.OptimizationValues,
                     LastImportPath = s.LastImportPath,
                 };
-                return Json.Serialize(red);
+                return Json.Serialize(redacted);
             }
             catch (Exception ex) { return "读取设置失败：" + ex.Message; }
         }
