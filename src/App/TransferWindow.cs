@@ -91,7 +91,7 @@ namespace Cfg730.App
             }
             catch (Exception ex)
             {
-                Cfg730.App.Services.AppLog.Error("导出我的 730 失败", ex);
+                AppLog.Error("导出我的 730 失败", ex);
                 ShowError("导出失败", ex.Message);
                 StatusText.Text = "导出失败。";
             }

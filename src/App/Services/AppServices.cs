@@ -62,8 +62,8 @@ namespace Cfg730.App.Services
 
         // ---- 平台配置 ----
 
-        public static Cfg730.Core.Platform.PlatformProfile Platform =>
-            Cfg730.Core.Platform.PlatformProfiles.Get(Cfg730.Core.Settings.SettingsStore.Current.DefaultPlatform);
+        public static PlatformProfile Platform =>
+            PlatformProfiles.Get(SettingsStore.Current.DefaultPlatform);
 
         /// <summary>
         /// Mutates the shared settings object and saves it. Save exceptions propagate to the
@@ -71,13 +71,13 @@ namespace Cfg730.App.Services
         /// </summary>
         public static void SetPlatform(string id)
         {
-            Cfg730.Core.Settings.SettingsStore.Current.DefaultPlatform = id;
-            Cfg730.Core.Settings.SettingsStore.Save(Cfg730.Core.Settings.SettingsStore.Current);
+            SettingsStore.Current.DefaultPlatform = id;
+            SettingsStore.Save(SettingsStore.Current);
         }
 
-        public static Cfg730.Core.Platform.PlatformSnapshot ScanPlatforms()
+        public static PlatformSnapshot ScanPlatforms()
         {
-            return Cfg730.Core.Platform.PlatformDetector.Scan(Env?.Path730);
+            return PlatformDetector.Scan(Env?.Path730);
         }
 
         public static PackManifest DefaultPack() => Packs.Default();
@@ -140,7 +140,7 @@ namespace Cfg730.App.Services
         /// 生成"优化方案"：把优化项作为变更集，叠加到底包上。
         /// </summary>
         /// <returns>生成的配置包。</returns>
-        public static PackManifest CreateOptimizedPack(PackManifest basePack, OptimizationPlan plan, Cfg730.Core.Platform.PlatformProfile platform)
+        public static PackManifest CreateOptimizedPack(PackManifest basePack, OptimizationPlan plan, PlatformProfile platform)
         {
             // An empty plan is rejected before any pack or name is made.
             if (plan == null || plan.Items.Count == 0) throw new InvalidOperationException("至少勾选一个优化项");
